@@ -44,7 +44,7 @@ namespace AldeNor
             dir = AppDomain.CurrentDomain.BaseDirectory;
             site = Ini.Read(IniFile, "Launcher", "Site", "http://localhost/vip").TrimEnd('/');
             patch = Ini.Read(IniFile, "Launcher", "Patch", site + "/patch").TrimEnd('/');
-            skin = Path.Combine(dir, @"data2\playskin\Conquer");
+            skin = Path.Combine(dir, "data2", "playskin", "Conquer");
 
             Text = "AldeNor";
             FormBorderStyle = FormBorderStyle.None;
@@ -162,7 +162,7 @@ namespace AldeNor
         bool IsInsideDir(string rel)
         {
             string root = Path.GetFullPath(dir);
-            if (!root.EndsWith("\\")) root += "\\";
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString())) root += Path.DirectorySeparatorChar;
             string full = Path.GetFullPath(Path.Combine(dir, rel.Replace('/', '\\')));
             return full.Length > root.Length && full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
